@@ -777,7 +777,7 @@ namespace EVTAVIA.HealerDrone
                     return;
                 }
                 harmony.Patch(pick,
-                    prefix: new HarmonyMethod(typeof(RamSpawnPatch), "Prefix") { priority = Priority.VeryHigh });
+                    prefix: new HarmonyMethod(typeof(RamSpawnPatch), nameof(SpawnPrefix)) { priority = Priority.VeryHigh });
                 // The flag is set only after Patch succeeds, so a failure allows a later attempt.
                 _applied = true;
                 Plugin.Log.LogInfo("Hooked R.A.M. " + itemUtil.FullName + "." + pick.Name);
@@ -788,7 +788,7 @@ namespace EVTAVIA.HealerDrone
             }
         }
 
-        public static bool Prefix(Item item)
+        public static bool SpawnPrefix(Item item)
         {
             // Non-EVTAVIA and null items fall through to R.A.M.'s own spawn.
             if (item == null) return true;

@@ -1,0 +1,41 @@
+// Stand-in for UnityEngine's immediate-mode GUI and Screen, RectTransform and Canvas, and UnityEngine.UI (Graphic,
+// RawImage, HorizontalLayoutGroup): plain code written for this project that lets the plug-in run outside
+// Unity; it is not Unity. GUI.Label and GUI.DrawTexture record what was drawn this frame in StandInEngine.GuiLabels
+// and StandInEngine.GuiTextures.
+namespace UnityEngine
+{
+    public class GUI
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void Label(Rect position, string text) => StandInEngine.GuiLabels.Add(text ?? "");
+        public static void DrawTexture(Rect position, Texture image) { if (!(image is null)) StandInEngine.GuiTextures.Add(image); }
+    }
+
+    public class Screen
+    {
+        public static int width => 1920;
+        public static int height => 1080;
+    }
+
+    public class RectTransform : Transform
+    {
+        internal RectTransform() { }
+    }
+
+    public class Canvas : Behaviour { }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour
+    {
+        public virtual Color color { get; set; } = Color.white;
+    }
+
+    public class RawImage : Graphic { }
+
+    public class HorizontalLayoutGroup : MonoBehaviour
+    {
+        public float spacing { get; set; }
+    }
+}

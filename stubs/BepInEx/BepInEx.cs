@@ -30,14 +30,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     /// <summary>Folders BepInEx uses. Stand-in: a host may set ConfigPath before loading a plug-in.</summary>
@@ -75,7 +68,7 @@ namespace BepInEx
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     /// <summary>
     /// A named log source. Each call writes "[Level  :Source] message" to the console and adds that
@@ -100,10 +93,8 @@ namespace BepInEx.Logging
             if (WriteToConsole) Console.WriteLine(line);
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogDebug(object data) { Log(LogLevel.Debug, data); }
 
@@ -111,10 +102,8 @@ namespace BepInEx.Logging
         {
             switch (level)
             {
-                case LogLevel.Fatal: return "Fatal";
                 case LogLevel.Error: return "Error";
                 case LogLevel.Warning: return "Warning";
-                case LogLevel.Message: return "Message";
                 case LogLevel.Info: return "Info";
                 case LogLevel.Debug: return "Debug";
                 default: return level.ToString();

@@ -18,20 +18,17 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) { return other != null && other.Section == Section && other.Key == Key; }
         public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
         public override int GetHashCode() { return (Section + "\n" + Key).GetHashCode(); }
-        public override string ToString() { return Section + "." + Key; }
     }
 
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public string Description { get; }
-        public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, string description)
+        protected ConfigEntryBase(ConfigFile file, string description)
         {
-            ConfigFile = file; Definition = definition; Description = description;
+            ConfigFile = file; Description = description;
         }
 
         /// <summary>The value as written in the file (invariant culture).</summary>
@@ -45,8 +42,6 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        public T DefaultValue { get; }
-        public override Type SettingType { get { return typeof(T); } }
         public override object BoxedValue { get { return _value; } }
 
         /// <summary>Setting a different value saves the file.</summary>
@@ -61,10 +56,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
-            : base(file, definition, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
+            : base(file, description)
         {
-            DefaultValue = defaultValue;
             _value = defaultValue;
         }
 
@@ -91,8 +85,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -107,7 +99,7 @@ namespace BepInEx.Configuration
             ConfigEntryBase known;
             if (_entries.TryGetValue(def, out known)) return (ConfigEntry<T>)known;
 
-            var entry = new ConfigEntry<T>(this, def, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, defaultValue, description);
             _entries[def] = entry;
             if (!_order.Contains(def)) _order.Add(def);
 

@@ -135,6 +135,16 @@ public class BatteryVisualLogic : MonoBehaviour
     public SpringVector3 springPosition;
     public bool doOutro;
 
+    /// <summary>A new inUI bar row on a "Battery Visual" child of <paramref name="parent"/> (the HUD's, an inventory spot's).</summary>
+    internal static BatteryVisualLogic CreateInUI(Transform parent)
+    {
+        var go = new GameObject("Battery Visual");
+        go.transform.SetParent(parent, false);
+        var logic = go.AddComponent<BatteryVisualLogic>();
+        logic.inUI = true;
+        return logic;
+    }
+
     void Awake()
     {
         springScale = new SpringFloat();
@@ -241,13 +251,7 @@ public class BatteryUI : SemiUI
     {
         instance = this;
         if (batteryVisualLogic == null) batteryVisualLogic = GetComponentInChildren<BatteryVisualLogic>(true);
-        if (batteryVisualLogic == null)
-        {
-            var go = new GameObject("Battery Visual");
-            go.transform.SetParent(transform, false);
-            batteryVisualLogic = go.AddComponent<BatteryVisualLogic>();
-            batteryVisualLogic.inUI = true;
-        }
+        if (batteryVisualLogic == null) batteryVisualLogic = BatteryVisualLogic.CreateInUI(transform);
     }
 
     void Update()
@@ -313,13 +317,7 @@ public class InventorySpot : MonoBehaviour
     {
         if (Inventory.instance != null && !Inventory.instance.inventorySpots.Contains(this))
             Inventory.instance.inventorySpots.Add(this);
-        if (batteryVisualLogic == null)
-        {
-            var go = new GameObject("Battery Visual");
-            go.transform.SetParent(transform, false);
-            batteryVisualLogic = go.AddComponent<BatteryVisualLogic>();
-            batteryVisualLogic.inUI = true;
-        }
+        if (batteryVisualLogic == null) batteryVisualLogic = BatteryVisualLogic.CreateInUI(transform);
     }
 
     void Update()

@@ -101,7 +101,6 @@ public class ItemDrone : MonoBehaviour
     {
         if (lineBetweenTwoPoints == null || magnetTarget == null) return;
         lineBetweenTwoPoints.enabled = true;
-        lineBetweenTwoPoints.DrawLine(transform.position, magnetTarget.position);
     }
 
     /// <summary>Picks the nearest living player in range that the drone's kind accepts.</summary>
@@ -174,12 +173,4 @@ public class ItemDroneBattery : MonoBehaviour
 /// <summary>The drone's beam: a line between two points, drawn while enabled.</summary>
 public class LineBetweenTwoPoints : MonoBehaviour
 {
-    public Vector3 pointA;
-    public Vector3 pointB;
-
-    public void DrawLine(Vector3 from, Vector3 to)
-    {
-        pointA = from;
-        pointB = to;
-    }
 }

@@ -1,6 +1,5 @@
 // Stand-in for R.E.P.O.'s game classes (Assembly-CSharp): the run, shop and item managers and SemiFunc, with
 // plain bodies that let the plug-in run here; not the game's code.
-using System;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -209,27 +208,11 @@ public class PunManager : MonoBehaviour
     }
 }
 
-/// <summary>The run's item bookkeeping.</summary>
+/// <summary>The run's item bookkeeping; here only ItemsInitialize, which the plug-in hooks.</summary>
 public class ItemManager : MonoBehaviour
 {
-    public static ItemManager instance;
-
-    /// <summary>The bought items, one entry per copy (filled by ItemsInitialize).</summary>
-    public List<Item> purchasedItems = new List<Item>();
-
-    void Awake() { instance = this; }
-
     public void ItemsInitialize()
     {
-        purchasedItems.Clear();
-        StatsManager stats = StatsManager.instance;
-        if (stats == null) return;
-        foreach (var bought in stats.itemsPurchased)
-        {
-            Item item;
-            if (!stats.itemDictionary.TryGetValue(bought.Key, out item) || item == null) continue;
-            for (int i = 0; i < bought.Value; i++) purchasedItems.Add(item);
-        }
     }
 }
 

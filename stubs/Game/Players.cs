@@ -45,8 +45,8 @@ public class PlayerHealth : MonoBehaviour
 }
 
 /// <summary>
-/// A grabbable physics object. FixedUpdate applies the short overrides (zero gravity, kinematic, torque)
-/// set this step and mirrors the rigidbody's velocities.
+/// A grabbable physics object. FixedUpdate applies the short overrides (zero gravity, kinematic) set this
+/// step and mirrors the rigidbody's velocities.
 /// </summary>
 public class PhysGrabObject : MonoBehaviour
 {
@@ -58,13 +58,10 @@ public class PhysGrabObject : MonoBehaviour
     public bool isKinematic;
     public Vector3 rbVelocity;
     public Vector3 rbAngularVelocity;
-    public float torqueStrength = 1f;
 
     float zeroGravityTimer;
     bool zeroGravityApplied;
     float kinematicTimer;
-    float torqueTimer;
-    float torqueOverride = 1f;
 
     void Awake()
     {
@@ -85,11 +82,9 @@ public class PhysGrabObject : MonoBehaviour
         if (rb != null) rb.isKinematic = isKinematic;
     }
 
-    /// <summary>Grab torque scaled by <paramref name="strength"/> for the next <paramref name="time"/> seconds.</summary>
+    /// <summary>Grab torque scaled by <paramref name="strength"/> for the next <paramref name="time"/> seconds (nothing here applies torque).</summary>
     public void OverrideTorqueStrength(float strength, float time = 0.1f)
     {
-        torqueOverride = strength;
-        torqueTimer = time;
     }
 
     /// <summary>Moves the object (rigidbody and transform) to the pose at once.</summary>
@@ -138,8 +133,6 @@ public class PhysGrabObject : MonoBehaviour
     {
         float dt = Time.fixedDeltaTime;
         if (grabDisableTimer > 0f) grabDisableTimer = Mathf.Max(0f, grabDisableTimer - dt);
-        if (torqueTimer > 0f) torqueTimer -= dt;
-        torqueStrength = torqueTimer > 0f ? torqueOverride : 1f;
         if (rb == null) return;
 
         bool zeroGravity = zeroGravityTimer > 0f || grabbed;

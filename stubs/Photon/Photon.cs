@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
-using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -11,9 +10,7 @@ namespace ExitGames.Client.Photon
 {
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-
-        public bool Reliability;
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 
     /// <summary>An event as a client receives it.</summary>
@@ -30,7 +27,7 @@ namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
 
-    public enum EventCaching : byte { DoNotCache = 0, AddToRoomCache = 4, RemoveFromRoomCache = 6 }
+    public enum EventCaching : byte { AddToRoomCache = 4 }
 
     public class RaiseEventOptions
     {
@@ -45,8 +42,6 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
 
         internal Player(int actorNumber) { ActorNumber = actorNumber; }
-
-        public override string ToString() { return "#" + ActorNumber; }
     }
 
     /// <summary>The client connection; only its event stream is stood in for.</summary>
@@ -109,8 +104,6 @@ namespace Photon.Pun
         public static bool InRoom { get { return StandInRoom.InRoom; } }
         public static bool IsMasterClient { get { return InRoom && StandInRoom.LocalActor == StandInRoom.MasterActor; } }
         public static Player MasterClient { get { return InRoom ? PlayerFor(StandInRoom.MasterActor) : null; } }
-        /// <summary>Actor -1 outside a room.</summary>
-        public static Player LocalPlayer { get { return PlayerFor(InRoom ? StandInRoom.LocalActor : -1); } }
 
         internal static Player PlayerFor(int actor)
         {
@@ -154,7 +147,7 @@ namespace Photon.Pun
             if (!InRoom) return false;
             var options = raiseEventOptions ?? RaiseEventOptions.Default;
             int sender = StandInRoom.LocalActor;
-            StandInRoom.Raised.Add(new StandInRoom.RaisedEvent(eventCode, eventContent, sender, options, sendOptions));
+            StandInRoom.Raised.Add(new StandInRoom.RaisedEvent(eventCode, eventContent, sender));
             if (options.Receivers == ReceiverGroup.All || (options.Receivers == ReceiverGroup.MasterClient && IsMasterClient))
                 StandInRoom.Deliver(eventCode, eventContent, sender);
             return true;
@@ -179,12 +172,10 @@ namespace Photon.Pun
             public byte Code { get; }
             public object Content { get; }
             public int SenderActor { get; }
-            public RaiseEventOptions Options { get; }
-            public SendOptions SendOptions { get; }
 
-            internal RaisedEvent(byte code, object content, int senderActor, RaiseEventOptions options, SendOptions sendOptions)
+            internal RaisedEvent(byte code, object content, int senderActor)
             {
-                Code = code; Content = content; SenderActor = senderActor; Options = options; SendOptions = sendOptions;
+                Code = code; Content = content; SenderActor = senderActor;
             }
         }
 

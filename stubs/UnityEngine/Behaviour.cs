@@ -24,8 +24,11 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal Lifecycle.Hooks hooks;
-        internal bool awoken, started, enabledCalled;
+        // Properties, so that their private backing fields stay out of reflection over a derived class's fields.
+        internal Lifecycle.Hooks hooks { get; set; }
+        internal bool awoken { get; set; }
+        internal bool started { get; set; }
+        internal bool enabledCalled { get; set; }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

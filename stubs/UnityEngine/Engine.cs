@@ -9,10 +9,7 @@
 //   StandInEngine.Run(seconds)      frames until that much game time has passed.
 //   StandInEngine.ClearScene()      a scene change: destroys at once every GameObject not kept with DontDestroyOnLoad
 //                                   (assets such as ScriptableObjects, materials and textures stay).
-//   StandInEngine.Reset()           destroys every object, DontDestroyOnLoad ones and assets too, and resets Time (for
-//                                   tests).
-//   StandInEngine.GuiLabels         the texts GUI.Label drew during this frame's OnGUI (cleared when a frame starts);
-//   StandInEngine.GuiTextures       the textures GUI.DrawTexture drew in this frame.
+//   StandInEngine.GuiLabels         the texts GUI.Label drew during this frame's OnGUI (cleared when a frame starts).
 using System;
 using System.Collections.Generic;
 
@@ -22,7 +19,6 @@ namespace UnityEngine
     {
         public const float FrameSeconds = 1f / 60f;
         public static readonly List<string> GuiLabels = new List<string>();
-        public static readonly List<Texture> GuiTextures = new List<Texture>();
 
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
@@ -30,23 +26,18 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<(Object obj, double at)> pendingDestroys = new List<(Object, double)>();
         static readonly List<Object> assets = new List<Object>();
-        internal static double timeNow, unscaledNow, fixedNow;
+        internal static double timeNow, fixedNow;
         static double accumulator;
         internal static bool inFixedStep;
 
         public static void Frame()
         {
             GuiLabels.Clear();
-            GuiTextures.Clear();
-            float dt = FrameSeconds * Time.timeScale;
             Time.frameCount++;
-            Time.deltaTime = dt;
-            Time.unscaledDeltaTime = FrameSeconds;
-            timeNow += dt;
-            unscaledNow += FrameSeconds;
+            timeNow += FrameSeconds;
 
             RunStarts();
-            accumulator += dt;
+            accumulator += FrameSeconds;
             float fdt = Time.fixedDeltaTime;
             while (accumulator >= fdt - 1e-7)
             {
@@ -71,7 +62,6 @@ namespace UnityEngine
 
         public static void Run(float seconds)
         {
-            if (Time.timeScale <= 0f) { for (double t = 0; t < seconds - 1e-6; t += FrameSeconds) Frame(); return; }
             double end = timeNow + seconds - 1e-6;
             while (timeNow < end) Frame();
         }
@@ -80,28 +70,6 @@ namespace UnityEngine
         {
             foreach (var go in Objects.ToArray())
                 if (!go.destroyed && go.transform.parentTf is null && !go.dontDestroyOnLoad) DestroyNow(go);
-        }
-
-        public static void Reset()
-        {
-            foreach (var go in Objects.ToArray()) if (!go.destroyed && go.transform.parentTf is null) DestroyNow(go);
-            foreach (var go in Objects) { go.destroyed = true; foreach (var c in go.components) c.destroyed = true; }
-            foreach (var o in assets) o.destroyed = true;
-            Objects.Clear();
-            behaviours.Clear();
-            coroutines.Clear();
-            bodies.Clear();
-            pendingDestroys.Clear();
-            assets.Clear();
-            GuiLabels.Clear();
-            GuiTextures.Clear();
-            timeNow = unscaledNow = fixedNow = accumulator = 0;
-            Time.frameCount = 0;
-            Time.deltaTime = FrameSeconds;
-            Time.unscaledDeltaTime = FrameSeconds;
-            Time.fixedDeltaTime = 0.02f;
-            Time.timeScale = 1f;
-            GUI.color = Color.white;
         }
 
         static bool Runs(MonoBehaviour b) => !b.destroyed && b.started && b.enabled && b.gameObject.activeInHierarchy;
@@ -224,20 +192,15 @@ namespace UnityEngine
     public class Time
     {
         public static float time => (float)(StandInEngine.inFixedStep ? StandInEngine.fixedNow : StandInEngine.timeNow);
-        public static float unscaledTime => (float)StandInEngine.unscaledNow;
-        public static float realtimeSinceStartup => (float)StandInEngine.unscaledNow;
-        static float frameDelta = StandInEngine.FrameSeconds;
-        public static float deltaTime { get => StandInEngine.inFixedStep ? fixedDeltaTime : frameDelta; internal set => frameDelta = value; }
-        public static float unscaledDeltaTime { get; internal set; } = StandInEngine.FrameSeconds;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
+        public static float unscaledTime => (float)StandInEngine.timeNow;
+        public static float deltaTime => StandInEngine.inFixedStep ? fixedDeltaTime : StandInEngine.FrameSeconds;
+        public static float unscaledDeltaTime => StandInEngine.FrameSeconds;
+        public static float fixedDeltaTime => 0.02f;
         public static int frameCount { get; internal set; }
     }
 
     public class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception exception) => Console.WriteLine(exception);
     }

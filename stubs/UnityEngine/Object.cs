@@ -12,8 +12,9 @@ namespace UnityEngine
         static int nextId;
         int instanceId = ++nextId;
         string objectName = "";
-        internal bool destroyed;
-        internal bool dontDestroyOnLoad;
+        // Properties, so that their private backing fields stay out of reflection over a derived class's fields.
+        internal bool destroyed { get; set; }
+        internal bool dontDestroyOnLoad { get; set; }
 
         public Object() { if (!(this is GameObject) && !(this is Component)) StandInEngine.RegisterAsset(this); }
 
@@ -24,7 +25,6 @@ namespace UnityEngine
         public int GetInstanceID() => instanceId;
         public override int GetHashCode() => instanceId;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
         // A copy of an asset such as a ScriptableObject: its fields copied, shallow.
@@ -45,7 +45,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -64,12 +63,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiator.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiator.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            Instantiator.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Instantiator.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Instantiator.Clone(original, parent, false, position, rotation);
 
         public static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -78,11 +73,6 @@ namespace UnityEngine
             return list.ToArray();
         }
         public static Object[] FindObjectsOfType(Type type) => StandInEngine.FindAll(type).ToArray();
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var all = StandInEngine.FindAll(typeof(T));
-            return all.Count > 0 ? (T)all[0] : null;
-        }
     }
 
     public class ScriptableObject : Object
@@ -106,7 +96,6 @@ namespace UnityEngine
         }
 
         public Transform transform => tf;
-        public GameObject gameObject => this;
         public int layer { get; set; }
 
         public bool activeSelf => selfActive;
@@ -144,7 +133,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() => tf.GetComponents<T>();
         public T GetComponentInChildren<T>() => tf.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => tf.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => tf.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => tf.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => tf.GetComponentInParent<T>();
 
@@ -193,13 +181,6 @@ namespace UnityEngine
                 if (t.gameObject.activeInHierarchy) { var c = t.GetComponent(type); if (c != null) return c; }
             return null;
         }
-        public T[] GetComponentsInParent<T>()
-        {
-            var list = new List<T>();
-            for (var t = transform; !(t is null); t = t.parentTf)
-                if (t.gameObject.activeInHierarchy) list.AddRange(t.GetComponents<T>());
-            return list.ToArray();
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -208,7 +189,6 @@ namespace UnityEngine
             Collect(transform, includeInactive, found, true);
             return found.Count > 0 ? found[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -227,7 +207,7 @@ namespace UnityEngine
         }
     }
 
-    public enum Space { World, Self }
+    public enum Space { Self = 1 }
 
     public class Transform : Component
     {
@@ -242,7 +222,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value.Normalized(); }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -254,12 +233,10 @@ namespace UnityEngine
             get => parentTf is null ? localRot : parentTf.rotation * localRot;
             set => localRot = (parentTf is null ? value : Quaternion.Inverse(parentTf.rotation) * value).Normalized();
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTf is null ? localScl : Vector3.Scale(parentTf.lossyScale, localScl);
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -271,31 +248,19 @@ namespace UnityEngine
             if (!(parentTf is null)) p = parentTf.InverseTransformPoint(p);
             return InvScale(Quaternion.Inverse(localRot) * (p - localPos), localScl);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         static Vector3 InvScale(Vector3 v, Vector3 s) =>
             new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
 
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             var q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = localRot * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
         public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = localRot * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
 
-        public Transform parent { get => parentTf; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (!(t.parentTf is null)) t = t.parentTf; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public bool IsChildOf(Transform parent)
         {
@@ -316,7 +281,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is null || p.destroyed) p = null;
@@ -350,9 +314,6 @@ namespace UnityEngine
         public int order { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
-
     // Clones objects for Object.Instantiate: a GameObject with its hierarchy and components, or a plain Object's fields.
     static class Instantiator
     {
@@ -367,7 +328,6 @@ namespace UnityEngine
                 CloneTree(comp.gameObject, parent, worldPositionStays, position, rotation, comp, out var mapped);
                 return (T)mapped;
             }
-            if (original is Material m) return (T)(Object)new Material(m) { name = m.name + "(Clone)" };
             return (T)original.CloneAsset();
         }
 

@@ -5,7 +5,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public struct RaycastHit
     {
@@ -19,13 +19,11 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
 
         internal override void OnAttached() => StandInEngine.bodies.Add(this);
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }
 
@@ -53,8 +51,6 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
     }
-
-    public class MeshCollider : Collider { }
 
     public class Physics
     {

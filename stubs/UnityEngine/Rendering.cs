@@ -1,27 +1,26 @@
-// Stand-in for UnityEngine rendering (Renderer, Material, Shader, Mesh, textures, sprites, Light, Camera, primitives,
+// Stand-in for UnityEngine rendering (Renderer, Material, Shader, textures, sprites, Light, Camera, primitives,
 // ImageConversion) and UnityEngine.Rendering: plain code written for this project that lets the plug-in run outside
 // Unity; it is not Unity. Nothing is drawn: objects keep the values set on them.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum PrimitiveType { Sphere, Cylinder = 2, Cube }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum LightRenderMode { ForceVertex = 2 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
 
     // One shader per name; every shader has the usual Standard shader properties.
     public class Shader : Object
@@ -48,91 +47,35 @@ namespace UnityEngine
         };
         readonly Dictionary<string, Color> colors;
         readonly Dictionary<string, float> floats;
-        readonly HashSet<string> keywords;
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             colors = new Dictionary<string, Color> { ["_Color"] = Color.white, ["_EmissionColor"] = Color.black };
             floats = new Dictionary<string, float>();
-            keywords = new HashSet<string>();
         }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            renderQueue = source.renderQueue;
-            colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
-            keywords = new HashSet<string>(source.keywords);
-        }
-
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public bool HasProperty(string name) => standardProperties.Contains(name) || colors.ContainsKey(name) || floats.ContainsKey(name);
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-    }
-
-    public class Mesh : Object { }
-
-    public class MeshFilter : Component
-    {
-        public Mesh sharedMesh { get; set; }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
     }
 
     public class Renderer : Component
     {
-        Material[] shared = new Material[0];
-        [NonSerialized] bool instanced;
-
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-
-        public Material sharedMaterial
-        {
-            get => shared.Length > 0 ? shared[0] : null;
-            set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; }
-        }
-
-        // As in Unity, reading material(s) first gives this renderer its own copies of the shared materials.
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { sharedMaterial = value; instanced = true; }
-        }
-        public Material[] materials
-        {
-            get { Instance(); return (Material[])shared.Clone(); }
-            set { shared = (Material[])(value ?? new Material[0]).Clone(); instanced = true; }
-        }
-
-        void Instance()
-        {
-            if (instanced) return;
-            instanced = true;
-            for (int i = 0; i < shared.Length; i++)
-                if (!(shared[i] is null)) shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-        }
+        public Material sharedMaterial { get; set; }
     }
 
     public class MeshRenderer : Renderer { }
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
+        public void Play() { }
     }
 
     public class Texture : Object
@@ -178,16 +121,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        // The pivot is given normalised and kept in pixels, as Unity reports it.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite
-        {
-            texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit,
-        };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite();
     }
 
     public class Light : Behaviour
@@ -208,23 +142,18 @@ namespace UnityEngine
     // GameObject.CreatePrimitive: the object Unity makes, with its mesh, renderer and collider.
     static class Primitives
     {
-        static readonly Dictionary<PrimitiveType, Mesh> meshes = new Dictionary<PrimitiveType, Mesh>();
         static Material standard;
 
         internal static GameObject Create(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            if (!meshes.TryGetValue(type, out var mesh) || mesh.destroyed) meshes[type] = mesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
             if (standard is null || standard.destroyed) standard = new Material(Shader.Find("Standard")) { name = "Default-Material" };
             go.AddComponent<MeshRenderer>().sharedMaterial = standard;
             switch (type)
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>(); break;
             }
             return go;
         }

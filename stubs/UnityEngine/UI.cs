@@ -1,14 +1,13 @@
 // Stand-in for UnityEngine's immediate-mode GUI and Screen, RectTransform and Canvas, and UnityEngine.UI (Graphic,
 // RawImage, HorizontalLayoutGroup): plain code written for this project that lets the plug-in run outside
-// Unity; it is not Unity. GUI.Label and GUI.DrawTexture record what was drawn this frame in StandInEngine.GuiLabels
-// and StandInEngine.GuiTextures.
+// Unity; it is not Unity. GUI.Label records the texts drawn this frame in StandInEngine.GuiLabels.
 namespace UnityEngine
 {
     public class GUI
     {
         public static Color color { get; set; } = Color.white;
         public static void Label(Rect position, string text) => StandInEngine.GuiLabels.Add(text ?? "");
-        public static void DrawTexture(Rect position, Texture image) { if (!(image is null)) StandInEngine.GuiTextures.Add(image); }
+        public static void DrawTexture(Rect position, Texture image) { }
     }
 
     public class Screen

@@ -19,7 +19,6 @@ namespace EVTAVIA.HealerDrone
 
         static readonly Item[] _tierItems = new Item[Plugin.Tiers.Length];
         static readonly GameObject[] _templates = new GameObject[Plugin.Tiers.Length];
-        static Item _vanillaItem;
         internal static GameObject VanillaPrefab;
         internal static string VanillaPhotonId;
 
@@ -39,7 +38,6 @@ namespace EVTAVIA.HealerDrone
             {
                 Item heal;
                 if (!stats.itemDictionary.TryGetValue(VanillaHealName, out heal) || heal == null) return;
-                _vanillaItem = heal;
                 if (heal.prefab != null) VanillaPrefab = heal.prefab;
                 VanillaPhotonId = "Items/" + heal.name;
                 for (int i = 0; i < Plugin.Tiers.Length; i++)
@@ -381,7 +379,7 @@ namespace EVTAVIA.HealerDrone
             if (items == null) return;
             foreach (Item it in items)
             {
-                if (it == null || (it != _vanillaItem && it.name != VanillaHealName) || it.prefab == null) continue;
+                if (it == null || it.name != VanillaHealName || it.prefab == null) continue;
                 VanillaPrefab = it.prefab;
                 break;
             }

@@ -50,7 +50,7 @@ namespace EVTAVIA.HealerDrone.Example
             ItemAttributes vanilla = shelves.Select(s => s.itemAttributes).First(a => a != null && !Plugin.IsEvtaviaItem(a.item));
             shop.shoppingList.AddRange(new[] { mv100, mv100, mv150, vanilla });
             SemiFunc.ShopUpdateCost();
-            Readout("cart: MV-100 x2 (" + mv100.value + "), MV-150 (" + mv150.value + "), " + vanilla.itemName + " (" + vanilla.value
+            Readout("cart: MV-100 listed twice (" + mv100.value + "), MV-150 (" + mv150.value + "), " + vanilla.itemName + " (" + vanilla.value
                 + ") -> totalCost " + shop.totalCost);
 
             Step("5. A level: the truck brings a bought MV-100; the player holds it and switches it on");

@@ -788,6 +788,15 @@ namespace EVTAVIA.HealerDrone
 
             try
             {
+                // The scales in force before the first hide are kept for RestoreBatteryUI.
+                if (_hiddenUi != bui)
+                {
+                    _hiddenUi = bui;
+                    _uiScale = bui.transform.localScale;
+                    if (bui.textRectTransform != null)
+                        _uiTextScale = bui.textRectTransform.localScale;
+                }
+
                 bui.transform.localScale = Vector3.zero;
 
                 var tr = bui.textRectTransform;
@@ -835,6 +844,51 @@ namespace EVTAVIA.HealerDrone
             }
 
             LogSuppressedOnce();
+        }
+
+        static BatteryUI _hiddenUi;
+        static Vector3 _uiScale = Vector3.one;
+        static Vector3 _uiTextScale = Vector3.one;
+
+        /// <summary>
+        /// Undoes HideBatteryUI once nothing blocks the battery UI any more, so an ordinary
+        /// battery shows again. Does nothing unless this UI was hidden.
+        /// </summary>
+        internal static void RestoreBatteryUI(BatteryUI bui)
+        {
+            if (bui == null || _hiddenUi != bui) return;
+
+            _hiddenUi = null;
+
+            try
+            {
+                bui.transform.localScale = _uiScale;
+
+                var tr = bui.textRectTransform;
+                if (tr != null)
+                    tr.localScale = _uiTextScale;
+
+                Canvas[] c = bui.GetComponentsInChildren<Canvas>(true);
+                for (int i = 0; i < c.Length; i++)
+                {
+                    if (c[i] != null)
+                        c[i].enabled = true;
+                }
+
+                Graphic[] ui = bui.GetComponentsInChildren<Graphic>(true);
+                for (int i = 0; i < ui.Length; i++)
+                {
+                    if (ui[i] != null)
+                        ui[i].enabled = true;
+                }
+
+                // Reactivates the visual that ForceOff collapsed, at its original scale.
+                if (bui.batteryVisualLogic != null)
+                    StabilizeSpotBar(bui.batteryVisualLogic);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         static FieldInfo _itemBatteryPrevField;
@@ -1073,7 +1127,10 @@ namespace EVTAVIA.HealerDrone
                 EnsureReadyLog();
 
                 if (!ShouldBlockBatteryUI(__instance))
+                {
+                    RestoreBatteryUI(__instance);
                     return true;
+                }
 
                 HideBatteryUI(__instance);
                 return false;

@@ -306,7 +306,7 @@ namespace EVTAVIA.HealerDrone
             // The total is rebuilt from scratch here, replacing whatever the game computed, so
             // this postfix must run last.
             int cost = 0;
-            HashSet<string> seenEvtavia = new HashSet<string>();
+            HashSet<ItemAttributes> seenEvtavia = new HashSet<ItemAttributes>();
             foreach (ItemAttributes item in s.shoppingList)
             {
                 if (item == null) continue;
@@ -320,15 +320,12 @@ namespace EVTAVIA.HealerDrone
                     ShopRegistry.ConvertToHealer(item.gameObject, item.item);
                 }
                 ShopRegistry.ApplyTierPrice(item, false);
-                // Same-named EVTAVIA rows are only counted once in the total.
+                // An EVTAVIA healer listed more than once is only counted once in the total;
+                // other healers of the same tier are counted each.
                 if (Plugin.IsEvtaviaItem(item.item) ||
                     (item.itemName != null && item.itemName.IndexOf("EVTAVIA", StringComparison.OrdinalIgnoreCase) >= 0))
                 {
-                    string key = item.item != null ? item.item.name : item.itemName;
-                    // A repeated EVTAVIA key skips the add, so several rows for the same item name
-                    // count once; a null name falls back to "EVTAVIA" and all such rows share one
-                    // entry.
-                    if (!seenEvtavia.Add(key ?? "EVTAVIA")) continue;
+                    if (!seenEvtavia.Add(item)) continue;
                 }
                 // Negative values are floored at zero so a bad price never lowers the total.
                 cost += Mathf.Max(0, item.value);
@@ -410,7 +407,7 @@ namespace EVTAVIA.HealerDrone
             runtime.ApplyIdentity();
         }
 
-        // ---------- Old-snapshot bleed: relabel other EVTAVIA forks ----------
+        // ---------- Old-snapshot bleed: relabel stale drone prompts that belong to no other item ----------
 
         internal static void RelabelWorld(ItemAttributes attrs)
         {
@@ -435,6 +432,10 @@ namespace EVTAVIA.HealerDrone
             {
                 UnityEngine.Object t = texts[ti];
                 if (t == null) continue;
+                // Text on another item is that item's own prompt and is left alone.
+                Component tc = t as Component;
+                if (tc != null && tc.GetComponentInParent<ItemAttributes>() != null &&
+                    !tc.transform.IsChildOf(self.transform)) continue;
                 object vObj = textProp.GetValue(t);
                 string val = vObj as string;
                 if (string.IsNullOrEmpty(val)) continue;

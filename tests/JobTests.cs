@@ -69,7 +69,7 @@ namespace EVTAVIA.HealerDrone.Tests
         }
 
         [Fact]
-        public void Cart_CountsSameNamedHealersOnce_AndNegativeValuesAsZero()
+        public void Cart_CountsARepeatedHealerRowOnce_AndNegativeValuesAsZero()
         {
             var shelves = GameHost.EnterShop(8);
             ItemAttributes Shelved(Func<Item, bool> which) => shelves.Select(s => s.itemAttributes).First(a => a != null && which(a.item));
@@ -80,6 +80,10 @@ namespace EVTAVIA.HealerDrone.Tests
             ShopManager.instance.shoppingList.AddRange(new[] { mv100, mv100, mv150, vanilla });
             SemiFunc.ShopUpdateCost();
             Assert.Equal(82000 + 128000, ShopManager.instance.totalCost);
+            // A second MV-100 healer in the cart is its own row and costs its own price.
+            ShopManager.instance.shoppingList.Add(UnityEngine.Object.Instantiate(mv100.gameObject).GetComponent<ItemAttributes>());
+            SemiFunc.ShopUpdateCost();
+            Assert.Equal(2 * 82000 + 128000, ShopManager.instance.totalCost);
         }
 
         [Fact]
@@ -97,6 +101,16 @@ namespace EVTAVIA.HealerDrone.Tests
             Assert.False(drone.targetPlayers);
             Assert.False(drone.lineBetweenTwoPoints.enabled);
             Assert.NotEqual(ItemDrone.State.Attached, drone.currentState);
+            // Looking at it relabels a stale drone prompt, and leaves another item's prompt alone.
+            var prompt = new GameObject("Prompt").AddComponent<TMPro.TMP_Text>();
+            prompt.text = "DRONE HEAL [E]";
+            var feather = new GameObject("Feather Drone").AddComponent<ItemAttributes>();
+            var featherText = new GameObject("Feather Prompt").AddComponent<TMPro.TMP_Text>();
+            featherText.transform.SetParent(feather.transform, false);
+            featherText.text = "FEATHER DRONE [E]";
+            for (int i = 0; i < 15; i++) { attrs.ShowInfo(); StandInEngine.Frame(); }
+            Assert.Equal("EVTAVIA MV-100  100/100HP [E]", prompt.text);
+            Assert.Equal("FEATHER DRONE [E]", featherText.text);
         }
 
         [Fact]
@@ -160,6 +174,17 @@ namespace EVTAVIA.HealerDrone.Tests
             var bars = spot.batteryVisualLogic.bars.Select(b => b.GetComponent<RawImage>()).ToList();
             Assert.Equal(EvtaviaRuntime.TankBarCount, bars.Count);
             Assert.Equal(5, bars.Count(b => b.color.a > 0.5f));
+            // Once the healer is let go and out of the inventory, an ordinary battery shows again.
+            spot.UnequipItem();
+            healer.GetComponent<PhysGrabObject>().GrabEnded(player.GetComponent<PhysGrabber>());
+            var torch = new GameObject("Torch").AddComponent<PhysGrabObject>();
+            torch.gameObject.AddComponent<ItemBattery>();
+            torch.GrabStarted(player.GetComponent<PhysGrabber>());
+            StandInEngine.Run(0.5f);
+            Assert.False(battery.hidden);
+            Assert.Equal(Vector3.one, battery.transform.localScale);
+            Assert.True(battery.batteryVisualLogic.gameObject.activeSelf);
+            Assert.True(battery.batteryVisualLogic.bars.Count(b => b.GetComponent<RawImage>().enabled) > 0);
         }
 
         [Fact]

@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine's immediate-mode GUI and Screen, RectTransform and Canvas, and UnityEngine.UI (Graphic,
-// RawImage, HorizontalLayoutGroup): plain code written for this project that lets the plug-in run outside
-// Unity; it is not Unity. GUI.Label records the texts drawn this frame in StandInEngine.GuiLabels.
+// Stand-in for UnityEngine's immediate-mode GUI and Screen, RectTransform and Canvas, UnityEngine.UI (Graphic,
+// RawImage, HorizontalLayoutGroup) and TextMeshPro's TMP_Text: plain code written for this project that lets the
+// plug-in run outside Unity; it is not Unity. GUI.Label records the texts drawn this frame in StandInEngine.GuiLabels.
 namespace UnityEngine
 {
     public class GUI
@@ -36,5 +36,14 @@ namespace UnityEngine.UI
     public class HorizontalLayoutGroup : MonoBehaviour
     {
         public float spacing { get; set; }
+    }
+}
+
+namespace TMPro
+{
+    /// <summary>A text element; the plug-in finds it by name and reads and writes its text.</summary>
+    public class TMP_Text : UnityEngine.MonoBehaviour
+    {
+        public string text { get; set; }
     }
 }

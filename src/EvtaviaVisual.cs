@@ -27,7 +27,7 @@ public class EvtaviaVisual : MonoBehaviour
     /// Overall scale of the drone relative to the item; Build uses its own 0.28 root scale instead,
     /// so changing this alone has no visible effect.
     /// </summary>
-    private const float S = 0.24f;
+    private const float DroneScale = 0.24f;
     /// <summary>
     /// Rotor speeds in degrees per second; 720 is two turns a second at idle. HealGlowSeconds is
     /// how long one NotifyHeal keeps the cross in its healing state.

@@ -445,13 +445,13 @@ namespace EVTAVIA.HealerDrone
 
                 // Only text shaped like a drone prompt is rewritten; plain strings without these
                 // markers stay as they are.
-                bool mehForm = val.IndexOf("RECHARGE", StringComparison.OrdinalIgnoreCase) >= 0
+                bool dronePrompt = val.IndexOf("RECHARGE", StringComparison.OrdinalIgnoreCase) >= 0
                                || val.IndexOf("ZERO GRAVITY", StringComparison.OrdinalIgnoreCase) >= 0
                                || val.IndexOf("INDESTRUCTIBLE", StringComparison.OrdinalIgnoreCase) >= 0
                                || val.IndexOf("FEATHER", StringComparison.OrdinalIgnoreCase) >= 0
                                || (val.IndexOf("DRONE", StringComparison.OrdinalIgnoreCase) >= 0
                                    && val.IndexOf("[E]", StringComparison.OrdinalIgnoreCase) >= 0);
-                if (!mehForm) continue;
+                if (!dronePrompt) continue;
 
                 bool hasE = val.IndexOf("[E]", StringComparison.OrdinalIgnoreCase) >= 0;
                 // The interact hint is kept when the original text had it.
@@ -724,10 +724,10 @@ namespace EVTAVIA.HealerDrone
                 // R.A.M. ships in its own assembly; find its ItemUtil by scanning
                 // loaded assemblies.
                 Type itemUtil = null;
-                Assembly[] amods = AppDomain.CurrentDomain.GetAssemblies();
-                for (int ai = 0; ai < amods.Length && itemUtil == null; ai++)
+                Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+                for (int ai = 0; ai < assemblies.Length && itemUtil == null; ai++)
                 {
-                    Assembly asm = amods[ai];
+                    Assembly asm = assemblies[ai];
                     try
                     {
                         // The exact type name is tried first; the loose scan is a fallback for

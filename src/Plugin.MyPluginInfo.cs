@@ -1,9 +1,3 @@
-using System.Reflection.Emit;
-using BepInEx;
-using Photon.Pun;
-using UnityEngine;
-using UnityEngine.UI;
-
 namespace EVTAVIA.HealerDrone
 {
     /// <summary>

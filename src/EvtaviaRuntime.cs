@@ -89,7 +89,7 @@ namespace EVTAVIA.HealerDrone
         /// Start and enable, and removed on disable and destroy, so the set holds only enabled
         /// instances.
         /// </summary>
-        internal static readonly System.Collections.Generic.HashSet<int> LivePhysIds = new System.Collections.Generic.HashSet<int>();
+        internal static readonly HashSet<int> LivePhysIds = new HashSet<int>();
 
         internal float LastPlayerDist
         {
@@ -104,7 +104,7 @@ namespace EVTAVIA.HealerDrone
         {
             get
             {
-                if (tankMax > 0) return Mathf.Clamp01((float)tankHp / (float)tankMax);
+                if (tankMax > 0) return Mathf.Clamp01((float)tankHp / tankMax);
                 return 1f;
             }
         }
@@ -497,8 +497,7 @@ namespace EVTAVIA.HealerDrone
                     && tn != "TMP_Text") continue;
                 var prop = AccessTools.Property(c.GetType(), "text");
                 if (prop == null) continue;
-                var v = prop.GetValue(c);
-                string s = v as string;
+                string s = prop.GetValue(c) as string;
                 if (string.IsNullOrEmpty(s)) continue;
                 // Skip text that already shows EVTAVIA, so relabelling is idempotent.
                 if (s.IndexOf("EVTAVIA", StringComparison.OrdinalIgnoreCase) >= 0) continue;
@@ -942,7 +941,7 @@ namespace EVTAVIA.HealerDrone
                 int need = mx - hp;
                 // Heal by the smallest of the configured amount, the missing HP and the tank
                 // level. For example, give 10, need 4, tank 30 heals 4.
-                int amount = Mathf.Min(new int[] { give, need, tankHp });
+                int amount = Mathf.Min(give, need, tankHp);
                 if (amount <= 0) continue;
 
                 bool vfx = Plugin.PlayVanillaHealEffect != null && Plugin.PlayVanillaHealEffect.Value;

@@ -169,8 +169,7 @@ public class EvtaviaVisual : MonoBehaviour
         {
             // This green differs from the build-time colour, so the first Update changes the
             // cross's tint slightly.
-            var c = new Color(0.05f, 1f, 0.28f);
-            SetEmission(_plusMat, c, emission);
+            SetEmission(_plusMat, new Color(0.05f, 1f, 0.28f), emission);
         }
         if (_plusLight != null)
         {

@@ -432,8 +432,7 @@ namespace EVTAVIA.HealerDrone
                 Component tc = t as Component;
                 if (tc != null && tc.GetComponentInParent<ItemAttributes>() != null &&
                     !tc.transform.IsChildOf(self.transform)) continue;
-                object vObj = textProp.GetValue(t);
-                string val = vObj as string;
+                string val = textProp.GetValue(t) as string;
                 if (string.IsNullOrEmpty(val)) continue;
                 // Text already showing a EVTAVIA HP label is left alone.
                 if (val.IndexOf("EVTAVIA", StringComparison.OrdinalIgnoreCase) >= 0 &&
@@ -766,7 +765,7 @@ namespace EVTAVIA.HealerDrone
                 {
                     // When nothing matches, the public method names are logged for diagnosis and
                     // no patch is made.
-                    System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+                    List<string> names = new List<string>();
                     MethodInfo[] publicMethods = itemUtil.GetMethods();
                     for (int mi = 0; mi < publicMethods.Length; mi++) names.Add(publicMethods[mi].Name);
                     Plugin.Log.LogWarning("R.A.M. ItemUtil found but no spawn method. Methods: " +

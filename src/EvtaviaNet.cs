@@ -9,7 +9,7 @@ using UnityEngine;
 namespace EVTAVIA.HealerDrone
 {
     /// <summary>
-    /// Multiplayer safety (1.8.44):
+    /// Multiplayer safety:
     /// no InstantiationData — subscribe delayed + poll-adopt, master broadcasts tank levels.
     /// </summary>
     internal static class EvtaviaNet

@@ -491,8 +491,8 @@ public class EvtaviaVisual : MonoBehaviour
         Prim(PrimitiveType.Cube, "MV_HudBack", hud, Vector3.zero, new Vector3(1.05f, 0.14f, 0.02f), cam);
         // Pips start lit with pipOn. _lastLit of -1 makes the first UpdatePips apply the real
         // state.
-        _pips = new MeshRenderer[10];
-        for (int i = 0; i < 10; i++)
+        _pips = new MeshRenderer[EvtaviaRuntime.TankBarCount];
+        for (int i = 0; i < EvtaviaRuntime.TankBarCount; i++)
         {
             _pips[i] = Prim(PrimitiveType.Cube, "MV_Pip" + i, hud, new Vector3(-0.45f + i * 0.09f, 0f, 0.025f), new Vector3(0.07f, 0.09f, 0.02f), pipOn).GetComponent<MeshRenderer>();
         }
